@@ -62,6 +62,15 @@ namespace Subassembly.Tests
       }
 
       [Fact]
+      public void UsesTheCompiledProxyWhenTheTemplateIsGone()
+      {
+         string folder = NewFolder();
+         Run(folder);
+         File.Delete(Path.Combine(folder, "ProxyDllTemplate.tpl"));
+         Assert.Equal(Tuple.Create(0, Lines), Run(folder));
+      }
+
+      [Fact]
       public void FailsWithNoTemplateAndNoProxyOrATemplateThatDoesNotCompile()
       {
          string folder = NewFolder();

@@ -42,7 +42,6 @@ namespace Subassembly
          else
          {
             //if template file doesn't exist, then just use the existing proxy DLL
-            return;
          }
 
          if (needCompileProxyDLL)
