@@ -32,8 +32,8 @@ namespace Subassembly.Tests
          start.RedirectStandardError = true;
          using (Process process = Process.Start(start))
          {
-            string error = process.StandardError.ReadToEndAsync().Result;
-            string output = process.StandardOutput.ReadToEnd() + error;
+            System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd() + error.Result;
             process.WaitForExit();
             return Tuple.Create(process.ExitCode, output);
          }
