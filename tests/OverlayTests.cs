@@ -71,7 +71,7 @@ namespace Subassembly.Tests
       }
 
       [Fact]
-      public void FailsWithNoTemplateAndNoProxyOrATemplateThatDoesNotCompile()
+      public void FailsWithNoTemplateAndNoProxyOrATemplateThatDoesNotCompileOrLoad()
       {
          string folder = NewFolder();
          string template = Path.Combine(folder, "ProxyDllTemplate.tpl");
@@ -83,6 +83,10 @@ namespace Subassembly.Tests
          Tuple<int, string> broken = Run(folder);
          Assert.NotEqual(0, broken.Item1);
          Assert.Contains("Failed to compile assembly from source!", broken.Item2);
+         File.WriteAllText(template, "namespace Autodesk.SubassemblyComposer.CivilRuntime { public class Other { } }");
+         Tuple<int, string> unloadable = Run(folder);
+         Assert.NotEqual(0, unloadable.Item1);
+         Assert.Contains("System.TypeLoadException", unloadable.Item2);
       }
    }
 }

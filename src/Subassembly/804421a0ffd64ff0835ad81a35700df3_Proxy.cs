@@ -80,8 +80,9 @@ namespace Subassembly
             _GetOutputParametersMethod = proxyClass.GetMethod("GetOutputParameters");
             _subassemblyProxy = Activator.CreateInstance(proxyClass);
          }
-         catch(Exception)
+         catch(Exception exception)
          {
+            throw new ApplicationException("Failed to load the proxy DLL!", exception);
          }
       }
 
