@@ -1,4 +1,4 @@
-//Does Civil 3D's part and no more: creates the subassembly's class by name and calls its four methods.
+//Stand-in for Civil 3D: creates the subassembly's class by name and calls its four methods.
 namespace Example
 {
    using System;
